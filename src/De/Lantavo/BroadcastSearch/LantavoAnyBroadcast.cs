@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using IPEndPoint = System.Net.IPEndPoint;
 
 namespace De.Lantavo.BroadcastSearch
 {

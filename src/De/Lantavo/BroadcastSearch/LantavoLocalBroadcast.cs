@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using System.Threading;
+using IPEndPoint = System.Net.IPEndPoint;
 
 using Dart.Snmp;
 
