@@ -40,19 +40,16 @@ namespace Dart.Snmp
     }
 
     /// <summary>
-    /// A decoded value: its BER tag and content bytes.
+    /// A decoded value: its content bytes.
     /// </summary>
     public class SimpleType
     {
         private readonly byte[] _content;
 
-        internal SimpleType(byte tag, byte[] content)
+        internal SimpleType(byte[] content)
         {
-            Tag = tag;
             _content = content;
         }
-
-        internal byte Tag { get; }
 
         /// <summary>
         /// Creates the value of the type that the tag names.
@@ -66,7 +63,7 @@ namespace Dart.Snmp
                 case Ber.OctetString:
                     return new OctetString(content);
                 default:
-                    return new SimpleType(tag, content);
+                    return new SimpleType(content);
             }
         }
 
@@ -82,7 +79,7 @@ namespace Dart.Snmp
 
         public class Integer : SimpleType
         {
-            internal Integer(byte[] content) : base(Ber.Integer, content)
+            internal Integer(byte[] content) : base(content)
             {
                 Value = Ber.ToInt32(content);
             }
@@ -92,7 +89,7 @@ namespace Dart.Snmp
 
         public class OctetString : SimpleType
         {
-            internal OctetString(byte[] content) : base(Ber.OctetString, content)
+            internal OctetString(byte[] content) : base(content)
             {
             }
 
