@@ -130,7 +130,8 @@ namespace De.Lantavo.BroadcastSearch
                 var c = name.ElementAt(i);
                 byte y = 0;
                 // Letters and digits are mapped back through tables that invert the UniqueString
-                // alphabet. Any other character except '-' makes the method return null.
+                // alphabet. A letter not in it (B, I, O, Q) or any other character except '-' makes
+                // the method return null.
                 if (c >= 0x41 && c <= 0x5a)
                 {
                     var replaceIndex = (c - 0x41);
@@ -152,6 +153,10 @@ namespace De.Lantavo.BroadcastSearch
                     continue;
                 }
                 else
+                {
+                    return null;
+                }
+                if (y == 0xff)
                 {
                     return null;
                 }
