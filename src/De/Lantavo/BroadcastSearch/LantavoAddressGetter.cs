@@ -26,12 +26,12 @@ namespace De.Lantavo.BroadcastSearch
             try
             {
                 var hostEntry = Dns.GetHostEntry(hostNameOrAddress);
-                var qCounterpart =
+                var ipv4Addresses =
                     (from ipAddress in hostEntry.AddressList
                         where ipAddress.AddressFamily == AddressFamily.InterNetwork
                         select ipAddress.ToString());
-                var enumerable = qCounterpart as IList<string> ?? qCounterpart.ToList();
-                return enumerable.Count > 0 ? enumerable[0] : "192.168.0.0";
+                var addressList = ipv4Addresses as IList<string> ?? ipv4Addresses.ToList();
+                return addressList.Count > 0 ? addressList[0] : "192.168.0.0";
             }
             catch (Exception)
             {
@@ -214,7 +214,7 @@ namespace De.Lantavo.BroadcastSearch
                                     var nameString = response.Variables[0].Value.ToString();
                                     // Substring throws for names shorter than 3 characters. The
                                     // surrounding catch then skips that reply.
-                                    if (nameString.Substring(0, 3) == "KIP")
+                                    if (nameString.Substring(0, 3) == LantavoKipOidHelper.Kip)
                                     {
                                         var agent = IdAgent(response, 1);
                                         if (agent != null)
@@ -265,7 +265,7 @@ namespace De.Lantavo.BroadcastSearch
                                         (ipAddress.AddressFamily == AddressFamily.InterNetwork) &&
                                         unicastIPAddressInformation.IPv4Mask != null)
                                     {
-                                        if (GoodAddress(ipAddress, unicastIPAddressInformation.Address,
+                                        if (IsInSameSubnet(ipAddress, unicastIPAddressInformation.Address,
                                                         unicastIPAddressInformation.IPv4Mask))
                                         {
                                             if (!result.Contains(unicastIPAddressInformation.Address))
@@ -368,24 +368,24 @@ namespace De.Lantavo.BroadcastSearch
 
         private static IPAddress GetBroadcastAddress(IPAddress address, IPAddress subnetMask)
         {
-            var ipAdressBytes = address.GetAddressBytes();
+            var ipAddressBytes = address.GetAddressBytes();
             var subnetMaskBytes = subnetMask.GetAddressBytes();
 
-            if (ipAdressBytes.Length != subnetMaskBytes.Length)
+            if (ipAddressBytes.Length != subnetMaskBytes.Length)
                 throw new ArgumentException(
                     @"Lengths of IP address and subnet mask do not match.",
                     nameof(subnetMask));
 
-            var broadcastAddress = new byte[ipAdressBytes.Length];
+            var broadcastAddress = new byte[ipAddressBytes.Length];
             for (var i = 0; i < broadcastAddress.Length; i++)
             {
-                broadcastAddress[i] = (byte)(ipAdressBytes[i] | (subnetMaskBytes[i] ^ byte.MaxValue));
+                broadcastAddress[i] = (byte)(ipAddressBytes[i] | (subnetMaskBytes[i] ^ byte.MaxValue));
             }
 
             return new IPAddress(broadcastAddress);
         }
 
-        private static bool GoodAddress(IPAddress addressOne, IPAddress addressTwo, IPAddress subnetMask)
+        private static bool IsInSameSubnet(IPAddress addressOne, IPAddress addressTwo, IPAddress subnetMask)
         {
             var ipOneBytes = addressOne.GetAddressBytes();
             var ipTwoBytes = addressTwo.GetAddressBytes();
@@ -456,10 +456,10 @@ namespace De.Lantavo.BroadcastSearch
                     // A host name is cut to its first label, for example "plotter.lan" becomes
                     // "plotter". Names without a dot are kept whole.
                     var parts = hostName.Contains(@".") ? hostName.Split('.') : Enumerable.Empty<string>();
-                    var enumerable = parts as IList<string> ?? parts.ToList();
-                    if (enumerable.Count > 0)
+                    var labels = parts as IList<string> ?? parts.ToList();
+                    if (labels.Count > 0)
                     {
-                        agent.HostName = enumerable[0];
+                        agent.HostName = labels[0];
                     }
                     else
                     {
@@ -573,9 +573,8 @@ namespace De.Lantavo.BroadcastSearch
                         var ieee1284 = response.Variables[position + 1].Value.ToString();
                         var decode1284 = new LantavoDecodeIEEE1284();
                         decode1284.ExtractAll(ieee1284);
-                        // Both manufacturer strings are accepted. They match the constants Kip and
-                        // Katsuragawa in LantavoKipOidHelper.
-                        if (decode1284.Mfg == "KIP" || decode1284.Mfg == "Katsuragawa Electric CO., LTD.")
+                        // Both manufacturer strings are accepted.
+                        if (decode1284.Mfg == LantavoKipOidHelper.Kip || decode1284.Mfg == LantavoKipOidHelper.Katsuragawa)
                         {
                             newAgent.Model = decode1284.Model;
                             if (response.Variables.Count > position + 2)
@@ -625,34 +624,32 @@ namespace De.Lantavo.BroadcastSearch
                 try
                 {
                     var responses = socket.GetResponses(existMsg, new Dart.Snmp.IPEndPoint(address, socket.AddressFamily, 161));
-                    var i = 0;
                     foreach (var response in responses)
                     {
                         try
                         {
                             // A device can answer the same query more than once, so replies from
                             // an address already in the list are skipped.
-                            bool isCashedAgent = false;
-                            foreach (var cashedAgent in listOfFoundAgents)
+                            bool isCachedAgent = false;
+                            foreach (var cachedAgent in listOfFoundAgents)
                             {
-                                if (cashedAgent.IpAddress == response.Origin.Address.ToString())
+                                if (cachedAgent.IpAddress == response.Origin.Address.ToString())
                                 {
-                                    isCashedAgent = true;
+                                    isCachedAgent = true;
                                     break;
                                 }
                             }
-                            if (!isCashedAgent)
+                            if (!isCachedAgent)
                             {
                                 var nameString = response.Variables[0].Value.ToString();
                                 // Substring throws ArgumentOutOfRangeException for names shorter
                                 // than 3 characters. The catch below treats that as "not a KIP".
-                                if (!string.IsNullOrWhiteSpace(nameString) && nameString.Substring(0, 3) == "KIP")
+                                if (!string.IsNullOrWhiteSpace(nameString) && nameString.Substring(0, 3) == LantavoKipOidHelper.Kip)
                                 {
                                     var potentialAgent = IdAgent(response, 1);
                                     if (potentialAgent != null)
                                     {
                                         listOfFoundAgents.Add(potentialAgent);
-                                        i++;
                                     }
                                 }
                             }
