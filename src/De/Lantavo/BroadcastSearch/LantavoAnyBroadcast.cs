@@ -55,7 +55,7 @@ namespace De.Lantavo.BroadcastSearch
       }
 
       FindAgentsThread = new Thread(new ParameterizedThreadStart(DoFindAgents));
-      FindAgentsThread.Name = $"Find Agents Broadcast";
+      FindAgentsThread.Name = "Find Agents Broadcast";
 
       FindAgentsThread.Start(snmpCommunityManager);
     }
@@ -106,7 +106,7 @@ namespace De.Lantavo.BroadcastSearch
     {
       var result = new List<LantavoKipAgent>();
 
-      var mib = LantavoAddressGetter.ExistNodes(snmpCommunity);
+      var existMsg = LantavoAddressGetter.ExistNodes(snmpCommunity);
 
       // Responses are collected for at most 500 ms per wait, so a search finishes soon after
       // devices stop answering.
@@ -114,9 +114,7 @@ namespace De.Lantavo.BroadcastSearch
 
       try
       {
-        var responses = socket.GetResponses(mib);
-
-        int responseIndex = 0;
+        var responses = socket.GetResponses(existMsg);
 
         foreach(var response in responses)
         {
@@ -145,8 +143,6 @@ namespace De.Lantavo.BroadcastSearch
               if(agent != null)
               {
                 result.Add(agent);
-
-                responseIndex++;
               }
             }
           }

@@ -59,7 +59,7 @@ namespace De.Lantavo.BroadcastSearch
       // Runs like the any-address search: this call returns at once, and Agents is complete only
       // once FindAgentsThread has ended.
       this.FindAgentsThread = new Thread(new ParameterizedThreadStart(DoFindAgents));
-      this.FindAgentsThread.Name = $"Find Agents Broadcast";
+      this.FindAgentsThread.Name = "Find Agents Broadcast";
 
       this.FindAgentsThread.Start(snmpCommunityManager);
     }
