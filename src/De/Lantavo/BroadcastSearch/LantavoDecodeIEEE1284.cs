@@ -8,34 +8,34 @@ namespace De.Lantavo.BroadcastSearch
         public string Mfg { get; private set; }
         public string Model { get; private set; }
 
-        private static string ExtractPart(string IEEE1284, string prefix)
+        private static string ExtractPart(string ieee1284, string prefix)
         {
             string result = null;
-            int startIndex = IEEE1284.IndexOf(prefix, StringComparison.Ordinal);
+            int startIndex = ieee1284.IndexOf(prefix, StringComparison.Ordinal);
             if (startIndex != -1)
             {
                 startIndex += prefix.Length;
-                int endIndex = IEEE1284.IndexOf(';', startIndex);
+                int endIndex = ieee1284.IndexOf(';', startIndex);
                 // A field with no closing ';' is treated as absent.
-                if (endIndex != -1) result = IEEE1284.Substring(startIndex, endIndex - startIndex);
+                if (endIndex != -1) result = ieee1284.Substring(startIndex, endIndex - startIndex);
             }
             return result;
         }
 
-        public void ExtractAll(string Ieee1284)
+        public void ExtractAll(string ieee1284)
         {
             // Null or blank input leaves Mfg and Model unchanged.
-            if (string.IsNullOrWhiteSpace(Ieee1284)) return;
+            if (string.IsNullOrWhiteSpace(ieee1284)) return;
 
             // find Mfg
-            Mfg = ExtractPart(Ieee1284, "MFG:");
+            Mfg = ExtractPart(ieee1284, "MFG:");
             // The short key MFG: is tried first, then the long form MANUFACTURER:.
-            if (Mfg == null) Mfg = ExtractPart(Ieee1284, "MANUFACTURER:");
+            if (Mfg == null) Mfg = ExtractPart(ieee1284, "MANUFACTURER:");
 
             // find model
-            Model = ExtractPart(Ieee1284, "MDL:");
+            Model = ExtractPart(ieee1284, "MDL:");
             if (Model == null)
-                Model = ExtractPart(Ieee1284, "MODEL:");
+                Model = ExtractPart(ieee1284, "MODEL:");
             if (Model != null)
             {
                 Model = Model.ToUpperInvariant();
