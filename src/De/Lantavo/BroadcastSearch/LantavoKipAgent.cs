@@ -1,5 +1,4 @@
 using System;
-using System.Linq;
 using System.Net.Sockets;
 
 namespace De.Lantavo.BroadcastSearch
@@ -75,14 +74,14 @@ namespace De.Lantavo.BroadcastSearch
             for (var i = 0; _uniqueId.Length > i; i += 5)
             {
                 ulong x = 0;
-                int bitCount;
-                for (bitCount = 0; bitCount < 5 && _uniqueId.Length > i + bitCount; bitCount++)
+                int byteCount;
+                for (byteCount = 0; byteCount < 5 && _uniqueId.Length > i + byteCount; byteCount++)
                 {
                     // The bytes are little-endian within a group, so the first byte sits in the
                     // lowest bits.
-                    x = x + ((ulong)_uniqueId[i + bitCount] << (bitCount * 8)); // Shift bitCount bytes left
+                    x = x + ((ulong)_uniqueId[i + byteCount] << (byteCount * 8)); // Shift byteCount bytes left
                 }
-                var charCount = ((bitCount * 8) + 4) / 5;
+                var charCount = ((byteCount * 8) + 4) / 5;
 
                 for (var j = 0; j < charCount; j++)
                 {
@@ -109,14 +108,14 @@ namespace De.Lantavo.BroadcastSearch
             {
                 throw new ArgumentNullException(nameof(name));
             }
-            var convert = new byte[]
+            var letterValues = new byte[]
             {
                 //                                                 no content
                 0x0e, 0xff, 0x0f, 0x10, 0x11, 0x12, 0x13, 0x14, 0xff, 0x01, //  0x00-0x09
                 0x00, 0x15, 0x16, 0x17, 0xff, 0x02, 0xff, 0x18, 0x19, 0x07, //  0x0A-0x13
                 0x1a, 0x1b, 0x1c, 0x1d, 0x1e, 0x1f                          //  0x14-0x1D
             };
-            var replace = new byte[]
+            var digitValues = new byte[]
             {
                  0x04, 0x05, 0x06, 0x08, 0x09, 0x0A, 0x0B, 0x03, 0x0C, 0x0D // 0x30-0x39
             };
@@ -127,25 +126,25 @@ namespace De.Lantavo.BroadcastSearch
             var outPos = 0;
             for (var i = 0; i < name.Length; i++)
             {
-                var c = name.ElementAt(i);
+                var c = name[i];
                 byte y = 0;
                 // Letters and digits are mapped back through tables that invert the UniqueString
                 // alphabet. A letter not in it (B, I, O, Q) or any other character except '-' makes
                 // the method return null.
                 if (c >= 0x41 && c <= 0x5a)
                 {
-                    var replaceIndex = (c - 0x41);
-                    if (replaceIndex < convert.Length)
+                    var tableIndex = (c - 0x41);
+                    if (tableIndex < letterValues.Length)
                     {
-                        y = convert[replaceIndex];
+                        y = letterValues[tableIndex];
                     }
                 }
                 else if (c >= 0x30 && c <= 0x39)
                 {
-                    var replaceIndex = (c - 0x30);
-                    if (replaceIndex < replace.Length)
+                    var tableIndex = (c - 0x30);
+                    if (tableIndex < digitValues.Length)
                     {
-                        y = replace[replaceIndex];
+                        y = digitValues[tableIndex];
                     }
                 }
                 else if (c == '-')
